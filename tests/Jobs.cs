@@ -43,13 +43,14 @@ public class Jobs
     [Fact]
     public void TheKeyShowsTheRoundAsGhostsColouredByTheCropsRules()
     {
-        var shows = Play.Shows(Play.Session(Play.IronCultivator + "give CarrotSeeds 25\nput Rock 1.6 -1.6\nhold alt\nframe\nframe\nshow\nrelease alt\nshow\n"));
+        var shows = Play.Shows(Play.Session(Play.IronCultivator + "give CarrotSeeds 25\nput Rock 1.6 -1.6\nhold alt\nshow\nrelease alt\nshow\ngive BeechSeeds 25\nselect Beech_Sapling\nhold alt\nshow\n"));
         var ghosts = shows[0].Where(l => l.StartsWith("ghost")).ToList();
         Assert.Equal(25, ghosts.Count);
         Assert.Contains("ghost 0.80 0.00 green", ghosts);
         // the rock's cell and the three that it stands too close to
         Assert.Equal(new[] { "ghost 0.80 -0.80 red", "ghost 0.80 -1.60 red", "ghost 1.60 -0.80 red", "ghost 1.60 -1.60 red" }, ghosts.Where(g => g.EndsWith("red")).OrderBy(g => g));
         Assert.Single(shows[1], l => l.StartsWith("ghost"));
+        Assert.Contains(shows[2], l => l.StartsWith("ghost 2.60 0.00"));
     }
 
     [Fact]
@@ -63,11 +64,14 @@ public class Jobs
     }
 
     [Fact]
-    public void PlacePlantsEveryGreenCellForOneSeedEach()
+    public void PlacePlantsTheGreenCellsForOneSeedEachTheInnerRingsFirst()
     {
-        var show = Play.Shows(Play.Session(Play.IronCultivator + "give CarrotSeeds 30\nhold alt\nplace\nshow\n"))[0];
-        Assert.Equal(25, show.Count(l => l.StartsWith("crop sapling_carrot")));
-        Assert.Equal("inventory: Iron Cultivator x1, Carrot seeds x5", show.Last());
+        var show = Play.Shows(Play.Session(Play.IronCultivator + "give CarrotSeeds 10\nhold alt\nplace\nshow\n"))[0];
+        var crops = show.Where(l => l.StartsWith("crop sapling_carrot")).ToList();
+        Assert.Equal(10, crops.Count);
+        // the centre and its ring, and one of the outer ring
+        Assert.Single(crops, c => c.Contains("1.60"));
+        Assert.Equal("inventory: Iron Cultivator x1", show.Last());
     }
 
     [Fact]

@@ -39,22 +39,14 @@ public static class Play
         return output;
     }
 
-    // what each `show` printed: its ghosts and crops, then the inventory
+    // what each `show` printed: its ghost and crop lines, then its inventory line
     public static List<string[]> Shows(string output)
     {
+        var lines = output.Split('\n').Where(l => l.StartsWith("ghost ") || l.StartsWith("crop ") || l.StartsWith("inventory:")).ToList();
         var shows = new List<string[]>();
-        var lines = new List<string>();
-        foreach (var line in output.Split('\n').Select(l => l.TrimEnd('\r')))
+        for (int end; (end = lines.FindIndex(l => l.StartsWith("inventory:"))) >= 0; lines.RemoveRange(0, end + 1))
         {
-            if (line.StartsWith("ghost ") || line.StartsWith("crop ") || line.StartsWith("inventory:"))
-            {
-                lines.Add(line);
-            }
-            if (line.StartsWith("inventory:"))
-            {
-                shows.Add(lines.ToArray());
-                lines.Clear();
-            }
+            shows.Add(lines.Take(end + 1).ToArray());
         }
         return shows;
     }

@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
-using System.Linq;
 using System.Reflection;
 using BepInEx.Configuration;
 using BepInEx.Logging;
@@ -74,7 +73,7 @@ namespace BepInEx.Configuration
     {
         private readonly string _path;
         private readonly Dictionary<string, string> _read = new Dictionary<string, string>();
-        private readonly List<(string section, string text)> _bound = new List<(string, string)>();
+        private readonly List<string> _written = new List<string>();
 
         public ConfigFile(string configPath, bool saveOnInit)
         {
@@ -101,8 +100,12 @@ namespace BepInEx.Configuration
             {
                 Value = _read.TryGetValue(section + "." + key, out var text) ? (T)TypeDescriptor.GetConverter(typeof(T)).ConvertFromInvariantString(text) : defaultValue
             };
-            _bound.Add((section, $"## {description}\n# Setting type: {typeof(T).Name}\n# Default value: {Text(defaultValue)}\n{key} = {Text(entry.Value)}\n"));
-            File.WriteAllText(_path, string.Join("\n", _bound.GroupBy(b => b.section).Select(g => $"[{g.Key}]\n\n" + string.Join("\n", g.Select(b => b.text)))));
+            if (!_written.Contains($"[{section}]"))
+            {
+                _written.Add($"[{section}]");
+            }
+            _written.Add($"\n## {description}\n{key} = {Text(entry.Value)}");
+            File.WriteAllLines(_path, _written);
             return entry;
         }
 

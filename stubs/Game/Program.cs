@@ -147,76 +147,69 @@ public static class World
     public static void Run(Player player, string line)
     {
         var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-        float At(int i) => float.Parse(words[i], CultureInfo.InvariantCulture);
-        try
+        float At(int i) => float.Parse(words[i]);
+        switch (words.FirstOrDefault())
         {
-            switch (words.FirstOrDefault())
-            {
-                case null:
-                    return;
-                case "give":
-                    player.GetInventory().AddItem(words[1], words.Length > 2 ? int.Parse(words[2]) : 1);
-                    break;
-                case "craft":
-                    var recipe = _db.m_recipes.Find(r => r.m_item.name == words[1]);
-                    if (player.HaveRequirements(recipe.m_resources))
-                    {
-                        player.ConsumeResources(recipe.m_resources, 0);
-                        player.GetInventory().AddItem(words[1], recipe.m_amount);
-                    }
-                    else
-                    {
-                        player.Message(MessageHud.MessageType.Center, "$msg_missingrequirement");
-                    }
-                    break;
-                case "equip":
-                    player.EquipItem(player.GetInventory().m_inventory.First(i => i.m_dropPrefab.name == words[1]));
-                    break;
-                case "select":
-                    _table.m_selectedPiece = _table.m_pieces.First(p => p.name == words[1]).GetComponent<Piece>();
-                    break;
-                case "look":
-                    player.m_lookDir = new Vector3(At(1), 0f, At(2)).normalized;
-                    break;
-                case "aim":
-                    player.m_aim = new Vector3(At(1), 0f, At(2));
-                    break;
-                case "hold":
-                    _ = words[1] == "padblock" ? ZInput.Held.Add("JoyBlock") & ZInput.Held.Add("JoyAltKeys") : Input.Held.Add(Key(words[1]));
-                    break;
-                case "release":
-                    _ = words[1] == "padblock" ? ZInput.Held.Remove("JoyBlock") & ZInput.Held.Remove("JoyAltKeys") : Input.Held.Remove(Key(words[1]));
-                    break;
-                case "pad":
-                    ZInput.s_gamepadActive = words[1] == "on";
-                    break;
-                case "turn":
-                    Input.Down.Add(words[1] == "q" ? KeyCode.Q : KeyCode.E);
-                    break;
-                case "place":
-                    ZInput.Down.Add("Attack");
-                    break;
-                case "frame":
-                    break;
-                case "cultivate":
-                    Heightmap.FindHeightmap(new Vector3(At(1), 0f, At(2))).m_cultivated.Add((new Vector3(At(1), 0f, At(2)), At(3)));
-                    break;
-                case "put":
-                    Object.Instantiate(ZNetScene.instance.GetPrefab(words[1])).transform.position = new Vector3(At(2), 0f, At(3));
-                    break;
-                case "show":
-                    Show(player);
-                    return;
-                default:
-                    Console.WriteLine("unknown command: " + line);
-                    return;
-            }
-            player.UpdatePlacement(true, 0.02f);
+            case null:
+                return;
+            case "give":
+                player.GetInventory().AddItem(words[1], words.Length > 2 ? int.Parse(words[2]) : 1);
+                break;
+            case "craft":
+                var recipe = _db.m_recipes.Find(r => r.m_item.name == words[1]);
+                if (player.HaveRequirements(recipe.m_resources))
+                {
+                    player.ConsumeResources(recipe.m_resources, 0);
+                    player.GetInventory().AddItem(words[1], recipe.m_amount);
+                }
+                else
+                {
+                    player.Message(MessageHud.MessageType.Center, "$msg_missingrequirement");
+                }
+                break;
+            case "equip":
+                player.EquipItem(player.GetInventory().m_inventory.First(i => i.m_dropPrefab.name == words[1]));
+                break;
+            case "select":
+                _table.m_selectedPiece = _table.m_pieces.First(p => p.name == words[1]).GetComponent<Piece>();
+                break;
+            case "look":
+                player.m_lookDir = new Vector3(At(1), 0f, At(2));
+                break;
+            case "aim":
+                player.m_aim = new Vector3(At(1), 0f, At(2));
+                break;
+            case "hold":
+                _ = words[1] == "padblock" ? ZInput.Held.Add("JoyBlock") & ZInput.Held.Add("JoyAltKeys") : Input.Held.Add(Key(words[1]));
+                break;
+            case "release":
+                _ = words[1] == "padblock" ? ZInput.Held.Remove("JoyBlock") & ZInput.Held.Remove("JoyAltKeys") : Input.Held.Remove(Key(words[1]));
+                break;
+            case "pad":
+                ZInput.s_gamepadActive = words[1] == "on";
+                break;
+            case "turn":
+                Input.Down.Add(words[1] == "q" ? KeyCode.Q : KeyCode.E);
+                break;
+            case "place":
+                ZInput.Down.Add("Attack");
+                break;
+            case "frame":
+                break;
+            case "cultivate":
+                Heightmap.FindHeightmap(new Vector3(At(1), 0f, At(2))).m_cultivated.Add((new Vector3(At(1), 0f, At(2)), At(3)));
+                break;
+            case "put":
+                Object.Instantiate(ZNetScene.instance.GetPrefab(words[1])).transform.position = new Vector3(At(2), 0f, At(3));
+                break;
+            case "show":
+                Show(player);
+                return;
+            default:
+                Console.WriteLine("unknown command: " + line);
+                return;
         }
-        catch (Exception e)
-        {
-            Console.WriteLine($"cannot {line}: {e.Message}");
-        }
+        player.UpdatePlacement(true, 0.02f);
         Input.Down.Clear();
         ZInput.Down.Clear();
     }

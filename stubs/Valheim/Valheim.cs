@@ -1,7 +1,5 @@
-// Stand-in for the game's own assembly (assembly_valheim), which can't be had here: only the
-// members that the plug-in, the game's stand-in and the tests call, publicized as the plug-in uses
-// the game, each doing the plain thing over this stand-in's own state. The placement methods that
-// the plug-in patches keep the game's order of work in a few plain steps.
+// Stand-in for the game's own assembly (assembly_valheim), which can't be had here: the members that
+// the plug-in, the game's stand-in and the tests call, publicized, each doing the plain thing.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -95,10 +93,6 @@ public class Player : Humanoid
             m_placementGhost = Object.Instantiate(piece.gameObject);
             ZNetView.m_forceDisableInit = false;
             m_placementGhost.layer = LayerMask.NameToLayer("ghost");
-            foreach (var collider in m_placementGhost.GetComponentsInChildren<Collider>(true))
-            {
-                collider.gameObject.layer = m_placementGhost.layer;
-            }
         }
         RaycastHit hit = default;
         var shown = piece != null && Physics.Raycast(m_aim + Vector3.up * 2f, Vector3.down, out hit, 50f, m_placeRayMask);
@@ -160,7 +154,6 @@ public class Inventory
 
     public int CountItems(string name) => m_inventory.Where(i => i.m_shared.m_name == name).Sum(i => i.m_stack);
 
-    // the item's prefab is looked up in ObjectDB by name, as crafting and spawning do
     public void AddItem(string name, int stack)
     {
         var prefab = ObjectDB.instance.GetItemPrefab(name);
@@ -244,7 +237,7 @@ public class Piece : MonoBehaviour
 
 public class Plant : MonoBehaviour
 {
-    public enum Status { Healthy, NoSun, NoSpace, WrongBiome, NotCultivated, TooHot, TooCold }
+    public enum Status { Healthy, NoSun }
 
     public float m_growRadius = 1f;
     public float m_attachDistance;
@@ -262,7 +255,7 @@ public class Plant : MonoBehaviour
 public class Heightmap : MonoBehaviour
 {
     [Flags]
-    public enum Biome { None = 0, Meadows = 1, Swamp = 2, Mountain = 4, BlackForest = 8, Plains = 16, AshLands = 32, DeepNorth = 64, Ocean = 256, Mistlands = 512 }
+    public enum Biome { None = 0, Meadows = 1, Swamp = 2, Mountain = 4, AshLands = 32, DeepNorth = 64 }
 
     public float m_size = 64f;
     public float m_height;
@@ -320,7 +313,7 @@ public class Hud : MonoBehaviour
 
 public class MessageHud : MonoBehaviour
 {
-    public enum MessageType { TopLeft = 1, Center = 2 }
+    public enum MessageType { Center = 2 }
 }
 
 // circles round their objects, tested by their static checks
@@ -420,15 +413,14 @@ public class Game : MonoBehaviour
 
     private void Awake() => instance = this;
     public PlayerProfile GetPlayerProfile() => m_playerProfile;
-    public void IncrementPlayerStat(PlayerStatType stat, float amount, bool cheat) => m_playerProfile.Increment(stat.ToString(), amount, cheat);
+    public void IncrementPlayerStat(PlayerStatType stat, float amount, bool cheat) => m_playerProfile.m_stats.Add(stat.ToString());
 }
 
-// counts what the player did, but not what a cheat did
+// what the player did, one entry a time
 public class PlayerProfile
 {
     public static bool s_bypassCheatChecks;
-    public readonly Dictionary<string, float> m_stats = new Dictionary<string, float>();
+    public readonly List<string> m_stats = new List<string>();
 
-    public void IncrementStatBuildPiecePlaced(string name, float amount, bool cheat) => Increment("placed " + name, amount, cheat);
-    internal void Increment(string stat, float amount, bool cheat) => m_stats[stat] = (m_stats.TryGetValue(stat, out var now) ? now : 0f) + (cheat ? 0f : amount);
+    public void IncrementStatBuildPiecePlaced(string name, float amount, bool cheat) => m_stats.Add("placed " + name);
 }
