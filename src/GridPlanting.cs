@@ -293,8 +293,8 @@ public static class GridPlanting
         }
         var piece = Wanted(player) ? CropInHand(player) : null;
         var ghost = piece != null ? PlacementGhost(player) : null;
-        // The facing is taken once, the first time a crop is wanted. After that, only Turned
-        // changes TurnSteps.
+        // The facing is taken each time the round comes up. While it is up, only Turned changes
+        // TurnSteps.
         if (piece != null && !_turnSet)
         {
             var look = player.GetLookDir();
@@ -309,6 +309,8 @@ public static class GridPlanting
             // The round still counts as up while the ghost is hidden, but with no cells. Planting
             // then refuses with the generic message.
             Active = piece != null;
+            // a round let go takes its facing from the look again when it next comes up
+            _turnSet = piece != null;
             Cells.Clear();
             // Clones are hidden, not destroyed, so they can be reused when the ghost comes back.
             HideGhosts(0);

@@ -56,11 +56,12 @@ public class Jobs
     [Fact]
     public void QAndETurnTheRoundAboutTheAimedSpot()
     {
-        // it first faces the look, 45 degrees here, and follows a turn from the next frame
-        var shows = Play.Shows(Play.Session(Play.IronCultivator + "give CarrotSeeds 25\nlook 1 1\nhold alt\nshow\nturn e\nframe\nshow\nturn q\nturn q\nframe\nshow\n"));
+        // it faces the look each time it comes up, 45 then 90 degrees here, and follows a turn from the next frame
+        var shows = Play.Shows(Play.Session(Play.IronCultivator + "give CarrotSeeds 25\nlook 1 1\nhold alt\nshow\nturn e\nframe\nshow\nturn q\nturn q\nframe\nshow\nrelease alt\nlook 1 0\nhold alt\nshow\n"));
         Assert.Contains("ghost 0.57 -0.57 green", shows[0]);
         Assert.Contains("ghost 0.31 -0.74 green", shows[1]);
         Assert.Contains("ghost 0.74 -0.31 green", shows[2]);
+        Assert.Contains("ghost 0.80 0.00 green", shows[3]);
     }
 
     [Fact]
