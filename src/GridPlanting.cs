@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using BrasaVo.Core;
 using HarmonyLib;
 using UnityEngine;
 
@@ -9,22 +10,22 @@ namespace BrasaVo.IronCultivator;
 
 public static class GridPlanting
 {
-    public static BrasaVo.Core.Setting<GridKey> Key;
-    public static BrasaVo.Core.Setting<bool> ControllerBlock;
-    public static BrasaVo.Core.Setting<bool> AllOrNothing;
+    public static Setting<GridKey> Key;
+    public static Setting<bool> ControllerBlock;
+    public static Setting<bool> AllOrNothing;
 
     public const int Size = 5;
     public const string NoSeeds = "$msg_missingrequirement";
     public static readonly Vector2Int[] Order = BuildOrder();
     public static readonly List<Cell> Cells = new List<Cell>();
-    private static readonly List<UnityEngine.GameObject> Ghosts = new List<UnityEngine.GameObject>();
+    private static readonly List<GameObject> Ghosts = new List<GameObject>();
     private static readonly List<bool> GhostRed = new List<bool>();
     private static string _ghostsFor;
 
     // everything rides the same rules as the game's, so a cell can only be planted where that cell's
     // crop could have been placed by hand
-    private static readonly AccessTools.FieldRef<Player, UnityEngine.GameObject> PlacementGhost =
-        AccessTools.FieldRefAccess<Player, UnityEngine.GameObject>("m_placementGhost");
+    private static readonly AccessTools.FieldRef<Player, GameObject> PlacementGhost =
+        AccessTools.FieldRefAccess<Player, GameObject>("m_placementGhost");
     private static readonly AccessTools.FieldRef<Player, Player.PlacementStatus> PlacementStatus =
         AccessTools.FieldRefAccess<Player, Player.PlacementStatus>("m_placementStatus");
     private static readonly AccessTools.FieldRef<Player, PieceTable> BuildPieces =
@@ -586,7 +587,7 @@ public static class GridPlanting
 
     // copies of the game's own ghost, kept beside it while the round is up, one per cell besides
     // the centre. Kept in step rather than remade, since the centre moves every frame while aiming.
-    private static void ShowGhosts(Player player, Piece piece, UnityEngine.GameObject ghost)
+    private static void ShowGhosts(Player player, Piece piece, GameObject ghost)
     {
         // A different ghost name means a different piece, so the old clones are thrown away and
         // rebuilt from the new ghost.
@@ -606,7 +607,7 @@ public static class GridPlanting
             {
                 // so the clone does not set itself up on the network
                 ZNetView.m_forceDisableInit = true;
-                UnityEngine.GameObject one;
+                GameObject one;
                 try
                 {
                     one = UnityEngine.Object.Instantiate(ghost);
