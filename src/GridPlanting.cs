@@ -415,7 +415,7 @@ public static class GridPlanting
         {
             return "$msg_invalidplacement";
         }
-        var top = Mathf.Max(middle.y, height) + 1.2f;
+        var top = Mathf.Max(middle.y, height) + RayStart;
         // The ray starts 1.2 above the higher of the two heights and ends 2 below the lower. With
         // middle.y = 10 and ground at 12, it starts at 13.2 and runs 5.2, down to 8.
         var found = Physics.RaycastNonAlloc(new Vector3(spot.x, top, spot.z), Vector3.down, Hits, top - Mathf.Min(middle.y, height) + 2f, PlaceRayMask(player));
