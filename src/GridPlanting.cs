@@ -451,19 +451,19 @@ public static class GridPlanting
     public static string Check(Player player, Piece piece, Vector3 at)
     {
         var plant = piece.GetComponent<Plant>();
-        var structure = Heightmap.FindHeightmap(at);
+        var heightmap = Heightmap.FindHeightmap(at);
         if (piece.m_cultivatedGroundOnly || piece.m_groundOnly || plant.m_needCultivatedGround)
         {
-            if (structure == null)
+            if (heightmap == null)
             {
                 return "$msg_invalidplacement";
             }
         }
-        // This can rely on structure being non-null, because the check above has already returned
+        // This can rely on heightmap being non-null, because the check above has already returned
         // when it is null.
         if (piece.m_cultivatedGroundOnly || plant.m_needCultivatedGround)
         {
-            if (!structure.IsCultivated(at))
+            if (!heightmap.IsCultivated(at))
             {
                 return "$msg_needcultivated";
             }
@@ -484,9 +484,9 @@ public static class GridPlanting
         {
             return "$msg_wrongbiome";
         }
-        if (structure != null)
+        if (heightmap != null)
         {
-            var biome = structure.GetBiome(at);
+            var biome = heightmap.GetBiome(at);
             if ((biome & plant.m_biome) == Heightmap.Biome.None)
             {
                 return "$piece_plant_wrongbiome";
@@ -551,14 +551,14 @@ public static class GridPlanting
         var asset = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(name) : null;
         var gauge = asset != null ? asset : crop;
         var reach = Reach(gauge, gauge.transform);
-        var grown = gauge.GetComponent<Plant>();
-        if (grown != null)
+        var plant = gauge.GetComponent<Plant>();
+        if (plant != null)
         {
-            foreach (var one in grown.m_grownPrefabs)
+            foreach (var grown in plant.m_grownPrefabs)
             {
-                if (one != null)
+                if (grown != null)
                 {
-                    reach = Mathf.Max(reach, Reach(one, one.transform));
+                    reach = Mathf.Max(reach, Reach(grown, grown.transform));
                 }
             }
         }
@@ -706,7 +706,7 @@ public static class GridPlanting
             return 0;
         }
         var inventory = player.GetInventory();
-        var gear = PlaceRotation(player);
+        var rotation = PlaceRotation(player);
 
         // This is worked out once and used for every crop in the round.
         bool noCost = (inventory.ItemCheated(piece.m_resources) || player.NoCostCheat()) && !PlayerProfile.s_bypassCheatChecks;
@@ -723,7 +723,7 @@ public static class GridPlanting
             // free-build key.
             player.ConsumeResources(piece.m_resources, 0, -1, where.Count - 1);
         }
-        PlaceRotation(player) = gear;
+        PlaceRotation(player) = rotation;
         // This tells FollowTurn's postfix to skip this frame, so the restored rotation is not read
         // as a turn.
         PlantedThisPress = true;
